@@ -85,7 +85,7 @@ namespace SelraNia.Server.Calculations.Logic
                                 }
                                 else
                                 {
-                                    var sub = item.GetProperty(ItemPropertiesEnum.sown_le_ids, "");
+                                    var sub = item.GetProperty(ItemPropertiesEnum.SubItemIDs, "");
                                     if (!string.IsNullOrEmpty(sub))
                                     {
                                         var subItemsStr = sub.Split(new string[] { "||" }, StringSplitOptions.None);

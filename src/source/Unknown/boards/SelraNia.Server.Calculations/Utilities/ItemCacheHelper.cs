@@ -25,8 +25,8 @@ namespace SelraNia.Server.Calculations.Utilities
 
         public static Database GetDB()
         {
-            Database db = new Database(GlobalSettings.DBS.SelraNia, new NPoco.DatabaseTypes.SqlServerDatabaseType());
-            db.Mapper = new Map();
+            Database db = new Database(GlobalSettings.DBS.SelraNia, new NPoco.DatabaseTypes.SqlServerDatabaseType(), System.Data.SqlClient.SqlClientFactory.Instance);
+            db.Mappers.Add(new Map());
             return db;
         }
 

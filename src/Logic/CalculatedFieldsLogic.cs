@@ -264,7 +264,8 @@ namespace SelraNia.Server.Calculations.Logic
                                     {
                                         res.Add(linkedDocID, new Dictionary<long, long>());
                                     }
-                                    res[linkedDocID].Add(calcfieldRelation.AffectedField == null ? -1 : (long)calcfieldRelation.AffectedField, calcfieldRelation.AffectingField == null ? -1 : (long)calcfieldRelation.AffectingField);
+                                    if (!res[linkedDocID].ContainsKey(calcfieldRelation.AffectedField == null ? -1 : (long)calcfieldRelation.AffectedField))
+                                        res[linkedDocID].Add(calcfieldRelation.AffectedField == null ? -1 : (long)calcfieldRelation.AffectedField, calcfieldRelation.AffectingField == null ? -1 : (long)calcfieldRelation.AffectingField);
                                 });
                             }
                             else

@@ -70,7 +70,7 @@ namespace SelraNia.Server.Calculations.Logic
 
             foreach (long fieldID in fieldIDs)
             {
-                if (calculatedFieldsDic.ContainsKey(fieldID))
+                if (calculatedFieldsDic.ContainsKey(fieldID) && calcFieldsSet.Add(fieldID))
                 {
                     bool isSubItemsCalculated; 
                     SetCalculateFieldValue(Principal.PrincipalID, fieldID, ref item, ref fieldsValuesDic, calculatedFieldsDic, calculatedFieldRelationsDic, ref calcFieldsSet, itemsDic, out isSubItemsCalculated);

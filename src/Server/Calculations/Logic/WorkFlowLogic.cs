@@ -83,7 +83,7 @@ namespace SelraNia.Server.Calculations.Logic
                                 {
                                     subItemExists = item.SubItems.Any(x => x.Template.ID == templateId);
                                 }
-                                else
+                                if (!subItemExists)
                                 {
                                     var sub = item.GetProperty(ItemPropertiesEnum.SubItemIDs, "");
                                     if (!string.IsNullOrEmpty(sub))

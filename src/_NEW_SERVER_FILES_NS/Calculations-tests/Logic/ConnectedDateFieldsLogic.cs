@@ -49,7 +49,7 @@ namespace SelraNia.Server.Calculations.Logic
                             }
 
                             SetValueToDateField(ref item, field.FieldID, useDateTime);
-                            Helpers.AddFieldToCalculationObjectsDic(ref calculationObjectsDic, item, lookupFieldID);
+                            Helpers.AddFieldToCalculationObjectsDic(ref calculationObjectsDic, item, field.FieldID);
                         }
                     }
                 }

@@ -99,7 +99,7 @@ namespace SelraNia.Server.Calculations.Logic
                         try
                         {
                             UpdateLinkFieldsWithItem(item, ref calculationObjects, ref itemsDic,
-                        itemToUpdate.Key, 2, ref templatesLinkFieldsDic); // 2 - means to find the item that is in the linked field leading
+                        itemToUpdate.Key, 1, ref templatesLinkFieldsDic); // 1 - means to find the item that is in the linked field led
                         }
                         catch (Exception ex)
                         {

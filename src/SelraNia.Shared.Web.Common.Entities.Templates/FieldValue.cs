@@ -23,7 +23,7 @@ namespace SelraNia.Shared.Web.Common.Entities.Templates
 
         public string PropertiesJSON { get; set; }
 
-        public Dictionary<string, string> Properties { get; set; }
+        public Dictionary<string, object> Properties { get; set; }
 
         #endregion
 
@@ -31,7 +31,7 @@ namespace SelraNia.Shared.Web.Common.Entities.Templates
 
         public void ParsePropertiesJSON()
         {
-            Properties = string.IsNullOrEmpty(PropertiesJSON) ? new Dictionary<string, string>() : PropertiesJSON.ToObject<Dictionary<string, string>>();
+            Properties = string.IsNullOrEmpty(PropertiesJSON) ? new Dictionary<string, object>() : PropertiesJSON.ToObject<Dictionary<string, object>>();
         }
 
         #endregion

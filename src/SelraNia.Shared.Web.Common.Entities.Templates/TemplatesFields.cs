@@ -5,30 +5,30 @@ using System.Linq;
 namespace SelraNia.Shared.Web.Common.Entities.Templates
 {
     /// <summary>
-    /// The templates and fields the calculators work with. The dictionaries are built from the lists.
+    /// The templates and fields the calculators work with. The dictionaries are built from the lists, which are copied and read only.
     /// </summary>
     public class TemplatesFields
     {
         #region Properties
 
-        public List<Template> Templates { get; private set; }
+        public IReadOnlyList<Template> Templates { get; private set; }
 
-        public List<Field> Fields { get; private set; }
+        public IReadOnlyList<Field> Fields { get; private set; }
 
-        public List<FieldsRelation> FieldRelations { get; private set; }
+        public IReadOnlyList<FieldsRelation> FieldRelations { get; private set; }
 
-        public List<ABCalculatedFieldsRelation> CalculatedFieldsRelations { get; private set; }
+        public IReadOnlyList<ABCalculatedFieldsRelation> CalculatedFieldsRelations { get; private set; }
 
-        public List<FieldDefaults> FieldDefaults { get; private set; }
+        public IReadOnlyList<FieldDefaults> FieldDefaults { get; private set; }
 
-        public Dictionary<long, Template> TemplatesDic { get; private set; }
+        public IReadOnlyDictionary<long, Template> TemplatesDic { get; private set; }
 
-        public Dictionary<long, Field> FieldsDic { get; private set; }
+        public IReadOnlyDictionary<long, Field> FieldsDic { get; private set; }
 
         /// <summary>
         /// Key: "{templateID}_{fieldID}"
         /// </summary>
-        public Dictionary<string, FieldsRelation> FieldsRelationsDic { get; private set; }
+        public IReadOnlyDictionary<string, FieldsRelation> FieldsRelationsDic { get; private set; }
 
         #endregion
 
@@ -37,11 +37,11 @@ namespace SelraNia.Shared.Web.Common.Entities.Templates
         public TemplatesFields(List<Template> templates, List<Field> fields, List<FieldsRelation> fieldRelations,
             List<ABCalculatedFieldsRelation> calculatedFieldsRelations, List<FieldDefaults> fieldDefaults)
         {
-            Templates = templates ?? new List<Template>();
-            Fields = fields ?? new List<Field>();
-            FieldRelations = fieldRelations ?? new List<FieldsRelation>();
-            CalculatedFieldsRelations = calculatedFieldsRelations ?? new List<ABCalculatedFieldsRelation>();
-            FieldDefaults = fieldDefaults ?? new List<FieldDefaults>();
+            Templates = (templates ?? new List<Template>()).ToList().AsReadOnly();
+            Fields = (fields ?? new List<Field>()).ToList().AsReadOnly();
+            FieldRelations = (fieldRelations ?? new List<FieldsRelation>()).ToList().AsReadOnly();
+            CalculatedFieldsRelations = (calculatedFieldsRelations ?? new List<ABCalculatedFieldsRelation>()).ToList().AsReadOnly();
+            FieldDefaults = (fieldDefaults ?? new List<FieldDefaults>()).ToList().AsReadOnly();
 
             TemplatesDic = Templates.GroupBy(t => t.TemplateID).ToDictionary(g => g.Key, g => g.First());
             FieldsDic = Fields.GroupBy(f => f.FieldID).ToDictionary(g => g.Key, g => g.First());

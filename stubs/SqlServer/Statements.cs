@@ -1,3 +1,4 @@
+// Part of the stand-in for Microsoft SQL Server (see Program.cs): the tables of the data file and the two statements of ItemCacheHelper.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

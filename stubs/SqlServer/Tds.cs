@@ -1,3 +1,4 @@
+// Part of the stand-in for Microsoft SQL Server (see Program.cs): the TDS packets and tokens.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

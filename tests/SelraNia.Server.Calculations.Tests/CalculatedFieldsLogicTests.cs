@@ -96,6 +96,7 @@ namespace SelraNia.Server.Calculations.Tests
         [Theory]
         [InlineData("[ab_101]*2", "2501.00")]
         [InlineData("sum([abc_101])", "500.00")]
+        [InlineData("sum([ab_101],[abc_101])", "1750.50")]
         [InlineData("avg([abc_101])", "250.00")]
         [InlineData("max([abc_101])", "300.00")]
         [InlineData("min([abc_101])", "200.00")]

@@ -1,5 +1,8 @@
+using SelraNia.Server.Calculations.Logic;
+using SelraNia.Server.Calculations.Utilities;
 using SelraNia.Shared.Web.Common.Entities;
 using SelraNia.Shared.Web.Common.Entities.Templates;
+using System.Collections.Generic;
 using System.Linq;
 
 namespace SelraNia.Server.Calculations.Tests
@@ -21,9 +24,19 @@ namespace SelraNia.Server.Calculations.Tests
             };
         }
 
+        /// <summary>
+        /// The server's call: the item in hand, a new recursive set.
+        /// </summary>
+        public static Dictionary<long, CalculationObject> Calculate(ICalculatorLogic logic, Item item, Dictionary<long, Item> itemsDic, params long[] fieldIDs)
+        {
+            itemsDic[item.DocID] = item;
+            var recursiveSet = new HashSet<string>();
+            return logic.CalculateItems(item, fieldIDs.ToList(), ref itemsDic, ref recursiveSet);
+        }
+
         public static void Child(Item parent, Item child)
         {
-            parent.SubItems = parent.SubItems ?? new System.Collections.Generic.List<Item>();
+            parent.SubItems = parent.SubItems ?? new List<Item>();
             parent.SubItems.Add(child);
             child.ParentItems.Add(new ParentItem(parent));
         }

@@ -64,9 +64,7 @@ namespace SelraNia.Server.Calculations.Tests
 
         private Dictionary<long, CalculationObject> Run(CalculatedFieldsLogic logic, Item item, params long[] fieldIDs)
         {
-            var itemsDic = this.itemsDic;
-            var recursiveSet = new HashSet<string>();
-            return logic.CalculateItems(item, fieldIDs.ToList(), ref itemsDic, ref recursiveSet);
+            return Build.Calculate(logic, item, itemsDic, fieldIDs);
         }
 
         private string Calc(string formula, int dataType = Numeric, Item item = null)

@@ -22,9 +22,7 @@ namespace SelraNia.Server.Calculations.Tests
             var templates = new List<Template> { new Template { TemplateID = 10 }, new Template { TemplateID = 30, Duration = (int)TemplateDurations.Hours } };
             var relations = templates.SelectMany(t => fields.Select(f => new FieldsRelation { TemplateID = t.TemplateID, FieldID = f.FieldID })).ToList();
             var logic = new ConnectedDateFieldsLogic(new TemplatesFields(templates, fields, relations, null, null), true);
-            var itemsDic = new Dictionary<long, Item> { { item.DocID, item } };
-            var recursiveSet = new HashSet<string>();
-            return logic.CalculateItems(item, fieldIDs.ToList(), ref itemsDic, ref recursiveSet);
+            return Build.Calculate(logic, item, new Dictionary<long, Item>(), fieldIDs);
         }
 
         [Fact]

@@ -58,9 +58,7 @@ namespace SelraNia.Server.Calculations.Tests
                 Usage = f.FieldID == 127 ? (int)FieldUsages.ForConvert : 0
             })).ToList();
             var logic = new GlobalFieldsLogic(new TemplatesFields(templates, fields, relations, null, null));
-            var itemsDic = this.itemsDic;
-            var recursiveSet = new HashSet<string>();
-            return logic.CalculateItems(item, fieldIDs.ToList(), ref itemsDic, ref recursiveSet);
+            return Build.Calculate(logic, item, itemsDic, fieldIDs);
         }
 
         [Fact]

@@ -53,9 +53,7 @@ namespace SelraNia.Server.Calculations.Tests
                 ids => ids.Select(id => new IDNameItemWithStatus { ID = id, Name = users[id] }).ToList(),
                 ids => ids.Select(id => new IDNameItem(id, users[id])).ToList(),
                 html => Regex.Replace(html, "<[^>]+>", ""));
-            var itemsDic = new Dictionary<long, Item> { { item.DocID, item } };
-            var recursiveSet = new HashSet<string>();
-            return logic.CalculateItems(item, fieldIDs.ToList(), ref itemsDic, ref recursiveSet);
+            return Build.Calculate(logic, item, new Dictionary<long, Item>(), fieldIDs);
         }
 
         private static Item Item(long templateID, long fieldID, string key, string value)

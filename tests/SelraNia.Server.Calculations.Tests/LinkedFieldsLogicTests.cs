@@ -29,10 +29,7 @@ namespace SelraNia.Server.Calculations.Tests
             var relations = new[] { 10L, 20L }.SelectMany(t => fields.Select(f => new FieldsRelation { TemplateID = t, FieldID = f.FieldID })).ToList();
             var logic = new LinkedFieldsLogic(new TemplatesFields(null, fields, relations, null, null),
                 (expression, bookmarkItem, parentItem, replaceDocID) => expression.Replace("[AB_DocID]", replaceDocID ? bookmarkItem.DocID.ToString() : "").Replace("[AB_Subject]", bookmarkItem.Subject));
-            var itemsDic = this.itemsDic;
-            itemsDic[item.DocID] = item;
-            var recursiveSet = new HashSet<string>();
-            return logic.CalculateItems(item, fieldIDs.ToList(), ref itemsDic, ref recursiveSet);
+            return Build.Calculate(logic, item, itemsDic, fieldIDs);
         }
 
         private Item Linked(long docID, params (long, string, string)[] values)

@@ -35,7 +35,7 @@ namespace SelraNia.Server.Calculations.Tests
         };
         private readonly List<long> savedBy = new List<long>();
         private int fullTemplateCalls;
-        private Dictionary<long, Item> itemsDic = new Dictionary<long, Item>();
+        private readonly Dictionary<long, Item> itemsDic = new Dictionary<long, Item>();
 
         private List<Item> Run(Item item, params long[] fieldIDs)
         {
@@ -43,9 +43,7 @@ namespace SelraNia.Server.Calculations.Tests
                 (delegateID, templateID) => { fullTemplateCalls++; return fullTemplates[templateID]; },
                 new PrincipalItem { PrincipalID = 5 },
                 (userID, newItem) => { savedBy.Add(userID); newItem.DocID = 5000 + savedBy.Count; return newItem; });
-            itemsDic[item.DocID] = item;
-            var recursiveSet = new HashSet<string>();
-            Assert.Empty(logic.CalculateItems(item, fieldIDs.ToList(), ref itemsDic, ref recursiveSet));
+            Assert.Empty(Build.Calculate(logic, item, itemsDic, fieldIDs));
             return item.SubItems ?? new List<Item>();
         }
 

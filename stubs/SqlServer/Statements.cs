@@ -279,7 +279,7 @@ namespace SqlServerStub
             foreach (Row dc in t["ABDocChildren"].Where(dc => parentIDs.Contains(dc.Long("ParentID") ?? 0)))
             {
                 Row d = t.First("ABDocs", "DocID", dc.Get("ParentID"));
-                bool flow = d != null && (d.Text("Properties") ?? "").IndexOf("<Setting Name=\"flowtype\">1", StringComparison.OrdinalIgnoreCase) >= 0;
+                bool flow = d != null && Has(d.Text("Properties") ?? "", "<Setting Name=\"flowtype\">1");
                 res.Rows.Add(new object[] { dc.Get("ParentID"), dc.Get("ParentSubject"), dc.Get("ChildID"), d == null ? null : d.Get("Status"), flow ? 1 : 0, d == null ? null : d.Get("Reference") });
             }
             return Distinct(res);

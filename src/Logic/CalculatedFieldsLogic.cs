@@ -1955,7 +1955,8 @@ namespace SelraNia.Server.Calculations.Logic
 
                     if (illegalValues.Count > 0)
                     {
-                        bookmarkString = bookmarkString + "{" + string.Join(",", illegalValues) + "}";
+                        int bookmarkStart = formula.IndexOf(bookmarkString);
+                        bookmarkString = formula.Substring(bookmarkStart, formula.IndexOf("}", bookmarkStart) - bookmarkStart + 1);
                     }
 
                     Log.GetLog().Debug("replacing " + bookmarkString + " with " + newVal + " in formula: " + formula);

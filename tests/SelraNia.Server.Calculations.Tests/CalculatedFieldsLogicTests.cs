@@ -107,6 +107,7 @@ namespace SelraNia.Server.Calculations.Tests
         [InlineData("round_down([ab_101]/100)", "12.00")]
         [InlineData("if([ab_101]>1000,1,2)", "1.00")]
         [InlineData("[ab_101]+", "0")]
+        [InlineData("[ab_101]{5, 1250.50}+1", "1.00")]
         public void Formulas_OnTheItemSubItemsAndLinkedItems(string formula, string expected)
         {
             Assert.Equal(expected, Calc(formula));

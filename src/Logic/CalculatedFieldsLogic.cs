@@ -225,7 +225,7 @@ namespace SelraNia.Server.Calculations.Logic
                         }
                         break;
                     case "ABC":
-                        foreach (var parent in item.ParentItems)
+                        foreach (var parent in item.ParentItems ?? new List<ParentItem>())
                         {
                             if (parent.Template == null)
                             {

@@ -186,6 +186,9 @@ namespace SelraNia.Server.Calculations.Tests
             Assert.Equal(new List<long> { 213, 211, 212 }, toRecalc[2].FieldIDs);
             Assert.Equal(new List<long> { 900 }, toRecalc[1].FieldIDs);
             Assert.Equal(new List<long> { 213 }, Run(logic, task1, 104)[2].FieldIDs);
+
+            task1.ParentItems = null;
+            Assert.Equal(new[] { 2L }, Run(logic, task1, 101).Keys);
         }
     }
 }

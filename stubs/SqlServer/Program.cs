@@ -196,12 +196,12 @@ namespace SqlServerStub
                 string name = r.Ucs2(r.Byte());
                 r.Byte(); // status flags
                 byte type = r.Byte();
-                if (type != 0xE7 && type != 0x63)
+                if (type != 0xE7 && type != 0x63 && type != 0x26)
                 {
                     unsupported = "Parameter type " + type + " of " + name + " is not supported by the SQL Server stand-in";
                     break;
                 }
-                parameters.Add(new KeyValuePair<string, string>(name, type == 0x63 ? r.NText() : r.NVarChar()));
+                parameters.Add(new KeyValuePair<string, string>(name, type == 0x63 ? r.NText() : type == 0x26 ? r.IntN() : r.NVarChar()));
             }
 
             if (unsupported != null)

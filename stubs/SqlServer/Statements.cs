@@ -101,8 +101,8 @@ namespace SqlServerStub
     /// </summary>
     public static class Statements
     {
-        private static readonly Regex LinkedDocsSql = new Regex(@"^SELECT D\.DocID AS \[EntityID\] FROM ABDocs D INNER JOIN ABCustomFields CF ON CF\.DocID = D\.DocID AND CF\.FieldID = (-?\d+) WHERE CustomTemplateID = (-?\d+) AND \((CF\.StringValue LIKE '[^']*'(?: OR CF\.StringValue LIKE '[^']*')*)\)$");
-        private static readonly Regex LikePattern = new Regex(@"LIKE '([^']*)'");
+        private static readonly Regex LinkedDocsSql = new Regex(@"^SELECT D\.DocID AS \[EntityID\] FROM ABDocs D INNER JOIN ABCustomFields CF ON CF\.DocID = D\.DocID AND CF\.FieldID = (@\w+) WHERE CustomTemplateID = (@\w+) AND \((CF\.StringValue LIKE @\w+(?: OR CF\.StringValue LIKE @\w+)*)\)$");
+        private static readonly Regex LikePattern = new Regex(@"LIKE (@\w+)");
 
         public static List<ResultSet> Execute(string sql, Dictionary<string, string> parameters, Tables t)
         {
@@ -114,9 +114,10 @@ namespace SqlServerStub
             }
 
             Match linked = LinkedDocsSql.Match(statement);
-            if (linked.Success)
+            if (linked.Success && parameters != null)
             {
-                return new List<ResultSet> { GetLinkedDocIDs(t, long.Parse(linked.Groups[1].Value), long.Parse(linked.Groups[2].Value), LikePattern.Matches(linked.Groups[3].Value).Select(m => m.Groups[1].Value).ToList()) };
+                Func<string, string> value = name => parameters.ContainsKey(name) ? parameters[name] : null;
+                return new List<ResultSet> { GetLinkedDocIDs(t, value(linked.Groups[1].Value), value(linked.Groups[2].Value), LikePattern.Matches(linked.Groups[3].Value).Select(m => value(m.Groups[1].Value)).ToList()) };
             }
 
             throw new StatementException("The SQL Server stand-in does not know this statement: " + (statement.Length > 200 ? statement.Substring(0, 200) + "..." : statement));
@@ -124,13 +125,16 @@ namespace SqlServerStub
 
         #region GetLinkedDocIDsByItem
 
-        private static ResultSet GetLinkedDocIDs(Tables t, long fieldID, long templateID, List<string> likes)
+        /// <summary>
+        /// The parameters come as text, null for NULL; a comparison with NULL is never true.
+        /// </summary>
+        private static ResultSet GetLinkedDocIDs(Tables t, string fieldID, string templateID, List<string> likes)
         {
             ResultSet res = new ResultSet(new Column("EntityID", SqlType.BigInt));
-            List<Regex> patterns = likes.Select(Like).ToList();
-            foreach (Row d in t["ABDocs"].Where(d => d.Long("CustomTemplateID") == templateID))
+            List<Regex> patterns = likes.Where(l => l != null).Select(Like).ToList();
+            foreach (Row d in t["ABDocs"].Where(d => templateID != null && d.Text("CustomTemplateID") == templateID))
             {
-                foreach (Row cf in t.Where("ABCustomFields", "DocID", d.Get("DocID")).Where(cf => cf.Long("FieldID") == fieldID))
+                foreach (Row cf in t.Where("ABCustomFields", "DocID", d.Get("DocID")).Where(cf => fieldID != null && cf.Text("FieldID") == fieldID))
                 {
                     string value = cf.Text("StringValue");
                     if (value != null && patterns.Any(p => p.IsMatch(value)))

@@ -104,6 +104,19 @@ namespace SqlServerStub
             pos += 4;
             return Encoding.Unicode.GetString(value.ToArray());
         }
+
+        /// <summary>
+        /// The TYPE_INFO rest (max length) and the value of an INTN (a number parameter), as text; null for NULL.
+        /// </summary>
+        public string IntN()
+        {
+            pos++;
+            int length = Byte();
+            pos += length;
+            return length == 0 ? null : length == 8 ? BitConverter.ToInt64(data, pos - 8).ToString(CultureInfo.InvariantCulture)
+                : length == 4 ? BitConverter.ToInt32(data, pos - 4).ToString(CultureInfo.InvariantCulture)
+                : length == 2 ? BitConverter.ToInt16(data, pos - 2).ToString(CultureInfo.InvariantCulture) : data[pos - 1].ToString(CultureInfo.InvariantCulture);
+        }
     }
 
     /// <summary>

@@ -65,6 +65,8 @@ namespace SelraNia.Server.Calculations.Tests
         {
             Assert.Equal(new List<long> { 1002 }, ItemCacheHelper.GetLinkedDocIDsByItem(20, 103, 1000));
             Assert.Empty(ItemCacheHelper.GetLinkedDocIDsByItem(10, 103, 1000));
+            Assert.Empty(ItemCacheHelper.GetLinkedDocIDsByItem(20, 103, 100));
+            Assert.Empty(ItemCacheHelper.GetLinkedDocIDsByItem(null, 103, 1000));
         }
 
         [Fact]

@@ -56,11 +56,11 @@ namespace SelraNia.Server.Calculations.Utilities
         public static List<long> GetLinkedDocIDsByItem(long? templateID, long linkedFieldID, long docID)
         {
             Log.GetLog().DebugFormat("Entering GetLinkedDocIDsByItem, templateID: {0}, linkedFieldID: {1}, docID: {2}", templateID, linkedFieldID, docID);
-            var sqlLinkedDocs = string.Format(@"SELECT D.DocID AS [EntityID] FROM ABDocs D INNER JOIN ABCustomFields CF ON CF.DocID = D.DocID AND CF.FieldID = {0} WHERE CustomTemplateID = {1} AND (CF.StringValue LIKE '%|{2}%' OR CF.StringValue LIKE '%|{2}||%')", linkedFieldID, templateID, docID);
+            var sqlLinkedDocs = @"SELECT D.DocID AS [EntityID] FROM ABDocs D INNER JOIN ABCustomFields CF ON CF.DocID = D.DocID AND CF.FieldID = @0 WHERE CustomTemplateID = @1 AND (CF.StringValue LIKE @2 OR CF.StringValue LIKE @3)";
             Log.GetLog().Debug("GetLinkedDocIDsByItem - SQL:" + sqlLinkedDocs);
 
             Database db = GetDB();
-            List<long> results = db.Fetch<long>(sqlLinkedDocs);
+            List<long> results = db.Fetch<long>(sqlLinkedDocs, linkedFieldID, templateID, "%|" + docID, "%|" + docID + "||%");
             Log.GetLog().Debug("Exiting GetLinkedDocIDsByItem");
             return results;
         }

@@ -66,6 +66,16 @@ namespace SelraNia.Server.Calculations.Tests
         }
 
         [Fact]
+        public void LeadingAndLedLinksToOneTemplate_EachUpdateItsOwnFields()
+        {
+            Item deck = Linked(200);
+
+            Run(Build.Item(100, 10, (190, "", "200 - Deck|200"), (191, "", "200 - Deck|200")), 190, 191);
+
+            Assert.Equal(("100 - Item 100|100", "100 - Item 100|100", "100 - Item 100|100"), (Build.ValueOf(deck, 191), Build.ValueOf(deck, 190), Build.ValueOf(deck, 193)));
+        }
+
+        [Fact]
         public void NewItemsAndUnchangedFieldsAreLeftAlone()
         {
             Item deck = Linked(200);

@@ -75,13 +75,15 @@ namespace SelraNia.Server.Calculations.Logic
                         }
                     }
 
+                    // The link fields of each template, filtered by this leading field's led fields.
+                    var leadingTemplatesLinkFieldsDic = new Dictionary<long, List<Field>>();
                     foreach (var itemToUpdate in linksFieldLeading[fieldToUpdate])
                     {
                         // Find all the fieldLeading on the items in the leading link field and update the leadding fieldvalue.
                         try
                         {
                             UpdateLinkFieldsWithItem(item, ref calculationObjects, ref itemsDic,
-                            itemToUpdate.Key, 2, ref templatesLinkFieldsDic, fieldsToUpdate); // 2 - means to find the item that is in the linked field leading 
+                            itemToUpdate.Key, 2, ref leadingTemplatesLinkFieldsDic, fieldsToUpdate); // 2 - means to find the item that is in the linked field leading 
                         }
                         catch (Exception ex)
                         {

@@ -40,7 +40,7 @@ namespace SelraNia.Server.Calculations.Tests
         private List<Item> Run(Item item, params long[] fieldIDs)
         {
             var logic = new WorkFlowLogic(new TemplatesFields(new List<Template> { workflowTemplate }, null, null, null, null),
-                (delegateID, templateID) => { fullTemplateCalls++; return fullTemplates[templateID]; },
+                (delegateID, templateID) => { fullTemplateCalls++; return fullTemplates.GetValueOrDefault(templateID); },
                 new PrincipalItem { PrincipalID = 5 },
                 (userID, newItem) => { savedBy.Add(userID); newItem.DocID = 5000 + savedBy.Count; return newItem; });
             Assert.Empty(Build.Calculate(logic, item, itemsDic, fieldIDs));
@@ -119,6 +119,9 @@ namespace SelraNia.Server.Calculations.Tests
 
             Assert.Empty(Run(Parent(102, "2"), 151));
             Assert.Empty(Run(Parent(103, "9"), 150));
+
+            workflowTemplate.Workflow.Steps.Add(new WorkFlowStep { ValueId = 3, templateIds = new List<long> { 22, 21 } });
+            Assert.Equal(new[] { 21L }, Run(Parent(104, "3"), 150).Select(s => s.Template.ID));
         }
     }
 }

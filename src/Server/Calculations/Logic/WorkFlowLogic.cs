@@ -127,6 +127,7 @@ namespace SelraNia.Server.Calculations.Logic
                                         isAddedToTemplateCache = true;
                                     }
                                 }
+                                if (fullTemplate != null)
                                 {
                                     //Create the sub item
                                     Item newItem = new Item(templateId, item);

@@ -283,7 +283,7 @@ namespace SelraNia.Server.Calculations.Logic
             DateTime dateVal;
 
             string dateFormat = "dd/MM/yyyy";
-            string dateTimeFormat = "dd/MM/yyyy hh:mm:ss";
+            string dateTimeFormat = "dd/MM/yyyy HH:mm:ss";
             string dateTimeFormat2 = "yyyy-MM-ddTHH:mm:ss";
 
             dateVal = new DateTime();

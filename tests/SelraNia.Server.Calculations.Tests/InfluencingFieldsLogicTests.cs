@@ -89,6 +89,7 @@ namespace SelraNia.Server.Calculations.Tests
         [InlineData(172, "2026-03-01T00:00:00", "First half")]
         [InlineData(172, "01/03/2026", "First half")]
         [InlineData(172, "01/03/2026 10:00:00", "First half")]
+        [InlineData(172, "01/03/2026 15:00:00", "First half")]
         [InlineData(172, "2027-01-01T00:00:00", null)]
         [InlineData(170, "5", null)]
         public void Defaults_MatchRangesOfNumbersAndDatesAndLookupIDs(long fieldID, string value, string expected)

@@ -716,6 +716,8 @@ namespace SelraNia.Server.Calculations.Logic
                             {
                                 case "y":
                                     result = firstDateTime.Year - secondDateTime.Year;
+                                    if (firstDateTime.Month - secondDateTime.Month < 0 || (firstDateTime.Month == secondDateTime.Month && firstDateTime.Day - secondDateTime.Day < 0))
+                                        result -= 1;
                                     break;
 
                                 case "m":
@@ -760,7 +762,7 @@ namespace SelraNia.Server.Calculations.Logic
             {
                 formula = ReplaceRoundFunctionsInner(formula, "down", (value) =>
                 {
-                    return (int)(value);
+                    return (int)Math.Floor(value);
                 });
 
                 formula = ReplaceRoundFunctionsInner(formula, "up", (value) =>
@@ -1043,7 +1045,7 @@ namespace SelraNia.Server.Calculations.Logic
                     if (formula.IndexOf("countvalue(last") == formula.IndexOf("countvalue"))
                     {
                         int lastStart = formula.IndexOf("(last_");
-                        lastItemFormula = GetLastFormula(formula);
+                        lastItemFormula = GetLastFormula(subString);
                         innerStrings = ReplaceLastFormula(innerStrings);
                         bookmarkString += ")";
                     }
@@ -1142,7 +1144,7 @@ namespace SelraNia.Server.Calculations.Logic
                     if (formula.IndexOf("count(last") == formula.IndexOf("count"))
                     {
                         int lastStart = formula.IndexOf("(last_");
-                        lastItemFormula = GetLastFormula(formula);
+                        lastItemFormula = GetLastFormula(subString);
                         innerStrings = ReplaceLastFormula(innerStrings);
                         bookmarkString += ")";
                     }
@@ -1454,7 +1456,7 @@ namespace SelraNia.Server.Calculations.Logic
                     if (formula.IndexOf("sum(last") == formula.IndexOf("sum"))
                     {
                         int lastStart = formula.IndexOf("(last_");
-                        lastItemFormula = GetLastFormula(formula);
+                        lastItemFormula = GetLastFormula(formula.Substring(formula.IndexOf("sum(")));
                         innerStrings = ReplaceLastFormula(innerStrings);
                         bookmarkString += ")";
                     }
@@ -1508,7 +1510,7 @@ namespace SelraNia.Server.Calculations.Logic
                     if (formula.IndexOf("avg(last") == formula.IndexOf("avg"))
                     {
                         int lastStart = formula.IndexOf("(last_");
-                        lastItemFormula = GetLastFormula(formula);
+                        lastItemFormula = GetLastFormula(formula.Substring(formula.IndexOf("avg(")));
                         innerStrings = ReplaceLastFormula(innerStrings);
                         bookmarkString += ")";
                     }
@@ -1562,7 +1564,7 @@ namespace SelraNia.Server.Calculations.Logic
                     if (formula.IndexOf("max(last") == formula.IndexOf("max"))
                     {
                         int lastStart = formula.IndexOf("(last_");
-                        lastItemFormula = GetLastFormula(formula);
+                        lastItemFormula = GetLastFormula(formula.Substring(formula.IndexOf("max(")));
                         innerStrings = ReplaceLastFormula(innerStrings);
                         bookmarkString += ")";
                     }
@@ -1633,7 +1635,7 @@ namespace SelraNia.Server.Calculations.Logic
                     if (formula.IndexOf("min(last") == formula.IndexOf("min"))
                     {
                         int lastStart = formula.IndexOf("(last_");
-                        lastItemFormula = GetLastFormula(formula);
+                        lastItemFormula = GetLastFormula(formula.Substring(formula.IndexOf("min(")));
                         innerStrings = ReplaceLastFormula(innerStrings);
                         bookmarkString += ")";
                     }

@@ -116,8 +116,8 @@ namespace SqlServerStub
             Match linked = LinkedDocsSql.Match(statement);
             if (linked.Success && parameters != null)
             {
-                Func<string, string> value = name => parameters.ContainsKey(name) ? parameters[name] : null;
-                return new List<ResultSet> { GetLinkedDocIDs(t, value(linked.Groups[1].Value), value(linked.Groups[2].Value), LikePattern.Matches(linked.Groups[3].Value).Select(m => value(m.Groups[1].Value)).ToList()) };
+                return new List<ResultSet> { GetLinkedDocIDs(t, parameters.GetValueOrDefault(linked.Groups[1].Value), parameters.GetValueOrDefault(linked.Groups[2].Value),
+                    LikePattern.Matches(linked.Groups[3].Value).Select(m => parameters.GetValueOrDefault(m.Groups[1].Value)).ToList()) };
             }
 
             throw new StatementException("The SQL Server stand-in does not know this statement: " + (statement.Length > 200 ? statement.Substring(0, 200) + "..." : statement));

@@ -870,7 +870,7 @@ namespace SelraNia.Server.Calculations.Logic
             return formula;
         }
 
-        private Dictionary<Item, List<string>> GetAllItemsValues(string innerStrings, string formula, Item item, long fieldID, long delegateID, string bookmarkString, List<string> illegalValues, Dictionary<long, Item> itemsDic, ref bool isSubItemsCalculated, Dictionary<long, SelraNia.Shared.Web.Common.Entities.Templates.Field> calculatedFieldsDic, Dictionary<string, SelraNia.Shared.Web.Common.Entities.Templates.FieldsRelation> calculatedFieldRelationsDic, ref HashSet<long> calcFieldsSet, bool GetWholeValue = false)
+        private Dictionary<Item, List<string>> GetAllItemsValues(string innerStrings, string formula, Item item, long fieldID, long delegateID, string bookmarkString, List<string> illegalValues, Dictionary<long, Item> itemsDic, ref bool isSubItemsCalculated, Dictionary<long, Field> calculatedFieldsDic, Dictionary<string, FieldsRelation> calculatedFieldRelationsDic, ref HashSet<long> calcFieldsSet, bool GetWholeValue = false)
         {
             List<string> listRes = new List<string>();
             Dictionary<Item, List<string>> allItemValues = new Dictionary<Item, List<string>>();

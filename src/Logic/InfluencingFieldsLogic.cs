@@ -16,10 +16,10 @@ namespace SelraNia.Server.Calculations.Logic
         private GetToUsers GetToUsers { get; set; }
         private GetCcUsers GetCcUsers { get; set; }
         private StripHtml StripHtml { get; set; }
-        private SelraNia.Shared.Web.Common.Entities.Templates.TemplatesFields TemplatesFields { get; set; }
+        private TemplatesFields TemplatesFields { get; set; }
 
         private bool UseDateTime { get; set; }
-        public InfluencingFieldsLogic(SelraNia.Shared.Web.Common.Entities.Templates.TemplatesFields templatesFields, bool useDateTime, ReplaceBookmarkValues replaceBookmarkValues,
+        public InfluencingFieldsLogic(TemplatesFields templatesFields, bool useDateTime, ReplaceBookmarkValues replaceBookmarkValues,
             GetToUsers getToUsers, GetCcUsers getCcUsers, StripHtml stripHtml)
         {
             this.TemplatesFields = templatesFields;
@@ -30,19 +30,19 @@ namespace SelraNia.Server.Calculations.Logic
             this.StripHtml = stripHtml;
         }
 
-        public Dictionary<long, Utilities.CalculationObject> CalculateItems(SelraNia.Shared.Web.Common.Entities.Item item, List<long> fieldIDs, 
-            ref Dictionary<long, Shared.Web.Common.Entities.Item> itemsDic, ref HashSet<string> recurssiveSetByDocIDAndFieldID)
+        public Dictionary<long, CalculationObject> CalculateItems(Item item, List<long> fieldIDs, 
+            ref Dictionary<long, Item> itemsDic, ref HashSet<string> recurssiveSetByDocIDAndFieldID)
         {
-            Dictionary < long, Utilities.CalculationObject > calculatedObjectsDic = new Dictionary<long, Utilities.CalculationObject>();
-            HashSet<long> fieldsIDsHS = Utilities.Helpers.GetLongSetFromList(fieldIDs);
-            List<SelraNia.Shared.Web.Common.Entities.Templates.FieldsRelation> influencingFields = TemplatesFields.FieldRelations.Where(fr => fr.TemplateID == item.Template.ID 
+            Dictionary<long, CalculationObject> calculatedObjectsDic = new Dictionary<long, CalculationObject>();
+            HashSet<long> fieldsIDsHS = Helpers.GetLongSetFromList(fieldIDs);
+            List<FieldsRelation> influencingFields = TemplatesFields.FieldRelations.Where(fr => fr.TemplateID == item.Template.ID 
                 && fr.IsInfluencing == true).ToList();
 
-            foreach (SelraNia.Shared.Web.Common.Entities.Templates.FieldsRelation influencingField in influencingFields)
+            foreach (FieldsRelation influencingField in influencingFields)
             {
                 if (fieldsIDsHS.Contains(influencingField.FieldID))
                 {
-                    SelraNia.Shared.Web.Common.Entities.Templates.FieldValue fieldValue =
+                    FieldValue fieldValue =
                        item.FieldsValues.Find(fv => fv.FieldID == influencingField.FieldID);
 
                     if (fieldValue != null)
@@ -51,10 +51,10 @@ namespace SelraNia.Server.Calculations.Logic
                         if (field != null)
                         {
                             var listOfDefaultsForField = TemplatesFields.FieldDefaults.Where(fd => fd.FieldID == influencingField.FieldID).ToList();
-                            List<SelraNia.Shared.Web.Common.Entities.Templates.FieldDefaults> fieldDefaults = GetFieldDefaultsByFieldValue(field, 
+                            List<FieldDefaults> fieldDefaults = GetFieldDefaultsByFieldValue(field, 
                                 fieldValue, listOfDefaultsForField);
 
-                            foreach (SelraNia.Shared.Web.Common.Entities.Templates.FieldDefaults fieldDefault in fieldDefaults)
+                            foreach (FieldDefaults fieldDefault in fieldDefaults)
                             {
                                 if (fieldDefault.CustomFieldID > -1)
                                 {
@@ -82,12 +82,12 @@ namespace SelraNia.Server.Calculations.Logic
 
         private void SetInfluencedCustomFieldValueToItem(ref Item item, Field field, string value)
         {
-            SelraNia.Shared.Web.Common.Entities.Templates.FieldValue fieldValueToSet =
+            FieldValue fieldValueToSet =
                     item.FieldsValues.Find(fv => fv.FieldID == field.FieldID);
 
             if (fieldValueToSet == null)
             {
-                fieldValueToSet = new Shared.Web.Common.Entities.Templates.FieldValue()
+                fieldValueToSet = new FieldValue()
                 {
                     DocID = item.DocID,
                     FieldID = field.FieldID,
@@ -217,7 +217,7 @@ namespace SelraNia.Server.Calculations.Logic
                         int days = 0;
                         if (int.TryParse(value, out days))
                         {
-                            item.DueDate = useDateTime ? item.StartDate.Value.AddHours((double)days) : item.StartDate.Value.AddDays((double)days);
+                            item.DueDate = useDateTime ? item.StartDate.Value.AddHours(days) : item.StartDate.Value.AddDays(days);
                         }
                     }
                     break;

@@ -38,7 +38,7 @@ namespace SelraNia.Server.Calculations.Logic
 
             if (item.DocID < 0) return calculationObjects;
 
-            var fieldIDsSet = fieldIDs == null ? null : SelraNia.Server.Calculations.Utilities.Helpers.GetLongSetFromList(fieldIDs);
+            var fieldIDsSet = fieldIDs == null ? null : Helpers.GetLongSetFromList(fieldIDs);
             //Get link fields and values
             Dictionary<long, Dictionary<long, string>> linksFieldLeading, linksFieldLed;
             GetLinkDictionariesFromItem(item, out linksFieldLeading, out linksFieldLed, fieldIDsSet);

@@ -132,7 +132,7 @@ namespace SelraNia.Server.Calculations.Logic
                                     //Create the sub item
                                     Item newItem = new Item(templateId, item);
                                     newItem.From.ID = from;
-                                    newItem.DocID = SelraNia.Server.Calculations.Utilities.Helpers.GetNewNegativeDocID(item, itemsDic);
+                                    newItem.DocID = Helpers.GetNewNegativeDocID(item, itemsDic);
                                     newItem.ParentItems.Add(new ParentItem(item));
                                     if (string.IsNullOrEmpty(newItem.Subject))
                                     {

@@ -25,7 +25,7 @@ namespace SelraNia.Server.Calculations.Utilities
 
         public static Database GetDB()
         {
-            Database db = new Database(GlobalSettings.DBS.SelraNia, new NPoco.DatabaseTypes.SqlServerDatabaseType(), System.Data.SqlClient.SqlClientFactory.Instance);
+            Database db = new Database(GlobalSettings.DBS.SelraNia, new NPoco.DatabaseTypes.SqlServerDatabaseType(), SqlClientFactory.Instance);
             db.Mappers.Add(new Map());
             return db;
         }
@@ -41,8 +41,8 @@ namespace SelraNia.Server.Calculations.Utilities
                         var o = x;
                         if (x == null)
                         {
-                            o = new System.Data.SqlClient.SqlParameter("_bytes", System.Data.SqlDbType.VarBinary, -1);
-                            (o as SqlParameter).Value = System.DBNull.Value;
+                            o = new SqlParameter("_bytes", SqlDbType.VarBinary, -1);
+                            (o as SqlParameter).Value = DBNull.Value;
                         }
                         return o;
                     };
@@ -129,7 +129,7 @@ namespace SelraNia.Server.Calculations.Utilities
 
                 try
                 {
-                    using (var multi = conn.QueryMultiple(sql, parameters, commandType: System.Data.CommandType.Text))
+                    using (var multi = conn.QueryMultiple(sql, parameters, commandType: CommandType.Text))
                     {
                         var items = multi.Read<Item>().ToList();
                         var customFieldsValues = multi.Read<FieldValue>().ToList();

@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using System.Linq;
-using static SelraNia.Server.Calculations.Logic.CalculatedFieldsLogic;
 
 namespace SelraNia.Server.Calculations.Logic
 {
@@ -705,7 +704,6 @@ namespace SelraNia.Server.Calculations.Logic
                     lastIndex = bookmarkDate.IndexOf(")");
                     bookmarkDate = bookmarkDate.Substring(0, lastIndex + 1);
 
-                    List<string> illegalValues = new List<string>();
                     DateTime firstDateTime, secondDateTime;
                     int result = 0;
                     if (DateTime.TryParseExact(firstDate, "yyyy-MM-ddTHH:mm:ss", null, DateTimeStyles.None, out firstDateTime))
@@ -954,7 +952,6 @@ namespace SelraNia.Server.Calculations.Logic
 
         private string ReplaceConcat(long delegateID, long fieldID, Item item, string formula, Dictionary<long, Item> itemsDic, ref bool isSubItemsCalculated, Dictionary<long, Field> calculatedFieldsDic, Dictionary<string, FieldsRelation> calculatedFieldRelationsDic, ref HashSet<long> calcFieldsSet)
         {
-            var s = String.Empty;
             Log.GetLog().Debug("Entering ReplaceConcat, docID: " + item.DocID + ", fieldID: " + fieldID + ", formula: " + formula);
             if (formula.Contains("concat("))
             {
@@ -1044,7 +1041,6 @@ namespace SelraNia.Server.Calculations.Logic
                     //If formula contain last format
                     if (formula.IndexOf("countvalue(last") == formula.IndexOf("countvalue"))
                     {
-                        int lastStart = formula.IndexOf("(last_");
                         lastItemFormula = GetLastFormula(subString);
                         innerStrings = ReplaceLastFormula(innerStrings);
                         bookmarkString += ")";
@@ -1143,7 +1139,6 @@ namespace SelraNia.Server.Calculations.Logic
                     //If formula contain last format
                     if (formula.IndexOf("count(last") == formula.IndexOf("count"))
                     {
-                        int lastStart = formula.IndexOf("(last_");
                         lastItemFormula = GetLastFormula(subString);
                         innerStrings = ReplaceLastFormula(innerStrings);
                         bookmarkString += ")";
@@ -1323,8 +1318,6 @@ namespace SelraNia.Server.Calculations.Logic
             long s = 0;
             if (item.ParentItems != null && item.ParentItems.Count > 0)
             {
-                PrincipalItem p = new PrincipalItem() { PrincipalID = 1, Role = UserRoleEnum.Admin.ToString() };
-
                 List<long> parentIDs = item.ParentItems.Select(x => x.DocID).ToList<long>();
 
                 Log.GetLog().DebugFormat("Getting parent items for {0}", item.DocID);
@@ -1354,7 +1347,6 @@ namespace SelraNia.Server.Calculations.Logic
         private void ReturnABRCount(long delegateID, long fieldID, Item item, long fieldIDToReplace, Field field, string Value, Dictionary<Item, List<string>> allItemValues, Dictionary<long, Item> itemsDic)
         {
             Log.GetLog().Debug("Entering ReturnABRCount, docID: " + item.DocID + ", relation fieldID: " + fieldIDToReplace + ", fieldID: " + field.FieldID + ", with value " + (String.IsNullOrEmpty(Value) ? "" : Value));
-            long s = 0;
             FieldValue fieldValue = item.FieldsValues.Where(i => i.FieldID == fieldIDToReplace).FirstOrDefault();
             if (fieldValue != null && !string.IsNullOrEmpty(fieldValue.Value))
             {
@@ -1438,7 +1430,6 @@ namespace SelraNia.Server.Calculations.Logic
         private string ReplaceSum(long delegateID, long fieldID, Item item, string formula, Dictionary<long, Item> itemsDic, ref bool isSubItemsCalculated, Dictionary<long, Field> calculatedFieldsDic, Dictionary<string, FieldsRelation> calculatedFieldRelationsDic, ref HashSet<long> calcFieldsSet)
         {
             Log.GetLog().Debug("Entering ReplaceSum, docID: " + item.DocID + ", fieldID: " + fieldID + ", formula: " + formula);
-            var s = String.Empty;
             if (formula.Contains("sum("))
             {
                 while (formula.Contains("sum("))
@@ -1455,7 +1446,6 @@ namespace SelraNia.Server.Calculations.Logic
                     //If formula contain last format
                     if (formula.IndexOf("sum(last") == formula.IndexOf("sum"))
                     {
-                        int lastStart = formula.IndexOf("(last_");
                         lastItemFormula = GetLastFormula(formula.Substring(formula.IndexOf("sum(")));
                         innerStrings = ReplaceLastFormula(innerStrings);
                         bookmarkString += ")";
@@ -1492,7 +1482,6 @@ namespace SelraNia.Server.Calculations.Logic
         private string ReplaceAvg(long delegateID, long fieldID, Item item, string formula, Dictionary<long, Item> itemsDic, ref bool isSubItemsCalculated, Dictionary<long, Field> calculatedFieldsDic, Dictionary<string, FieldsRelation> calculatedFieldRelationsDic, ref HashSet<long> calcFieldsSet)
         {
             Log.GetLog().Debug("Entering ReplaceAvg, docID: " + item.DocID + ", fieldID: " + fieldID + ", formula: " + formula);
-            var s = String.Empty;
             if (formula.Contains("avg("))
             {
                 while (formula.Contains("avg("))
@@ -1509,7 +1498,6 @@ namespace SelraNia.Server.Calculations.Logic
                     //If formula contain last format
                     if (formula.IndexOf("avg(last") == formula.IndexOf("avg"))
                     {
-                        int lastStart = formula.IndexOf("(last_");
                         lastItemFormula = GetLastFormula(formula.Substring(formula.IndexOf("avg(")));
                         innerStrings = ReplaceLastFormula(innerStrings);
                         bookmarkString += ")";
@@ -1546,7 +1534,6 @@ namespace SelraNia.Server.Calculations.Logic
         private string ReplaceMax(long delegateID, long fieldID, Item item, string formula, Dictionary<long, Item> itemsDic, ref bool isSubItemsCalculated, Dictionary<long, Field> calculatedFieldsDic, Dictionary<string, FieldsRelation> calculatedFieldRelationsDic, ref HashSet<long> calcFieldsSet)
         {
             Log.GetLog().Debug("Entering ReplaceMax, docID: " + item.DocID + ", fieldID: " + fieldID + ", formula: " + formula);
-            var s = String.Empty;
             if (formula.Contains("max("))
             {
                 while (formula.Contains("max("))
@@ -1563,7 +1550,6 @@ namespace SelraNia.Server.Calculations.Logic
                     //If formula contain last format
                     if (formula.IndexOf("max(last") == formula.IndexOf("max"))
                     {
-                        int lastStart = formula.IndexOf("(last_");
                         lastItemFormula = GetLastFormula(formula.Substring(formula.IndexOf("max(")));
                         innerStrings = ReplaceLastFormula(innerStrings);
                         bookmarkString += ")";
@@ -1617,7 +1603,6 @@ namespace SelraNia.Server.Calculations.Logic
         private string ReplaceMin(long delegateID, long fieldID, Item item, string formula, Dictionary<long, Item> itemsDic, ref bool isSubItemsCalculated, Dictionary<long, Field> calculatedFieldsDic, Dictionary<string, FieldsRelation> calculatedFieldRelationsDic, ref HashSet<long> calcFieldsSet)
         {
             Log.GetLog().Debug("Entering ReplaceMin, docID: " + item.DocID + ", fieldID: " + fieldID + ", formula: " + formula);
-            var s = String.Empty;
             if (formula.Contains("min("))
             {
                 while (formula.Contains("min("))
@@ -1634,7 +1619,6 @@ namespace SelraNia.Server.Calculations.Logic
                     //If formula contain last format
                     if (formula.IndexOf("min(last") == formula.IndexOf("min"))
                     {
-                        int lastStart = formula.IndexOf("(last_");
                         lastItemFormula = GetLastFormula(formula.Substring(formula.IndexOf("min(")));
                         innerStrings = ReplaceLastFormula(innerStrings);
                         bookmarkString += ")";
@@ -1726,7 +1710,6 @@ namespace SelraNia.Server.Calculations.Logic
             {
                 int end = formula.IndexOf("(", start + 1);
                 lastItemFormula = formula.Substring(start + 1, end - start - 1);
-                end = formula.IndexOf(")", start + 1);
             }
             return lastItemFormula;
         }
@@ -1942,7 +1925,7 @@ namespace SelraNia.Server.Calculations.Logic
                         float newFloatVal;
                         if (float.TryParse(newVal, out newFloatVal))
                         {
-                            if (newFloatVal == (float)0.0)
+                            if (newFloatVal == 0)
                             {
                                 newVal = "0";
                             }

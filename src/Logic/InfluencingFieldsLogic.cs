@@ -286,7 +286,6 @@ namespace SelraNia.Server.Calculations.Logic
             string dateTimeFormat = "dd/MM/yyyy HH:mm:ss";
             string dateTimeFormat2 = "yyyy-MM-ddTHH:mm:ss";
 
-            dateVal = new DateTime();
             bool valueIsDate = false;
             if (!String.IsNullOrEmpty(fieldValue.Value))
             {

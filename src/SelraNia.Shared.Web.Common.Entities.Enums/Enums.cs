@@ -61,9 +61,4 @@ namespace SelraNia.Shared.Web.Common.Entities.Enums
         Creation = 1,
         Updating = 2
     }
-
-    public enum UserRoleEnum
-    {
-        Admin = 1
-    }
 }

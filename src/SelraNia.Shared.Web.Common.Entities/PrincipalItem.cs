@@ -4,8 +4,6 @@ namespace SelraNia.Shared.Web.Common.Entities
     {
         public long PrincipalID { get; set; }
 
-        public string Role { get; set; }
-
         /// <summary>
         /// .NET date format of the principal, date part and time part separated by a space (e.g. "dd/MM/yyyy HH:mm").
         /// </summary>

@@ -213,7 +213,6 @@ namespace SelraNia.Server.Calculations.Utilities
                         if (itemsDic.ContainsKey(f.DocID))
                         {
                             var item = itemsDic[f.DocID];
-                            var key = f.FieldID.ToString();
                             item.FieldsValues.Add(f);
                         }
                     });

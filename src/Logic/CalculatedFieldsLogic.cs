@@ -535,12 +535,12 @@ namespace SelraNia.Server.Calculations.Logic
                 Field field = TemplatesFields.FieldsDic.ContainsKey(fieldID) ? TemplatesFields.FieldsDic[fieldID] : null;
 
                 DateTime dt;
-                if (DateTime.TryParseExact(formula.Replace("(", "").Replace(")", ""), "yyyy-MM-ddTHH:mm:ss", null, DateTimeStyles.None, out dt))
+                if (DateTime.TryParseExact(formula.Replace("(", "").Replace(")", ""), Config.JSONDate, null, DateTimeStyles.None, out dt))
                 {
                     Log.GetLog().Debug("New value is a date value");
                     if (field.DataType == (int)DataTypesEnum.DateOnly)
                     {
-                        res = dt.ToString("yyyy-MM-ddTHH:mm:ss");
+                        res = dt.ToString(Config.JSONDate);
                     }
                     else
                     {
@@ -627,7 +627,7 @@ namespace SelraNia.Server.Calculations.Logic
                 {
                     var start = formula.ToLower().IndexOf("today()");
                     var today = formula.Substring(start, "today()".Length);
-                    formula = formula.Replace(today, DateTime.Today.ToString("yyyy-MM-ddTHH:mm:ss"));
+                    formula = formula.Replace(today, DateTime.Today.ToString(Config.JSONDate));
                 }
             }
 
@@ -656,22 +656,22 @@ namespace SelraNia.Server.Calculations.Logic
                     DateTime firstDateTime;
                     float diff;
                     string result = "";
-                    if (DateTime.TryParseExact(firstDate, "yyyy-MM-ddTHH:mm:ss", null, DateTimeStyles.None, out firstDateTime))
+                    if (DateTime.TryParseExact(firstDate, Config.JSONDate, null, DateTimeStyles.None, out firstDateTime))
                     {
                         if (float.TryParse(difference, out diff) && diff == (int)diff)
                         {
                             switch (character.ToLower())
                             {
                                 case "y":
-                                    result = firstDateTime.AddYears((int)diff).ToString("yyyy-MM-ddTHH:mm:ss");
+                                    result = firstDateTime.AddYears((int)diff).ToString(Config.JSONDate);
                                     break;
 
                                 case "m":
-                                    result = firstDateTime.AddMonths((int)diff).ToString("yyyy-MM-ddTHH:mm:ss");
+                                    result = firstDateTime.AddMonths((int)diff).ToString(Config.JSONDate);
                                     break;
 
                                 case "d":
-                                    result = firstDateTime.AddDays(diff).ToString("yyyy-MM-ddTHH:mm:ss");
+                                    result = firstDateTime.AddDays(diff).ToString(Config.JSONDate);
                                     break;
                             }
                         }
@@ -706,9 +706,9 @@ namespace SelraNia.Server.Calculations.Logic
 
                     DateTime firstDateTime, secondDateTime;
                     int result = 0;
-                    if (DateTime.TryParseExact(firstDate, "yyyy-MM-ddTHH:mm:ss", null, DateTimeStyles.None, out firstDateTime))
+                    if (DateTime.TryParseExact(firstDate, Config.JSONDate, null, DateTimeStyles.None, out firstDateTime))
                     {
-                        if (DateTime.TryParseExact(secondDate, "yyyy-MM-ddTHH:mm:ss", null, DateTimeStyles.None, out secondDateTime))
+                        if (DateTime.TryParseExact(secondDate, Config.JSONDate, null, DateTimeStyles.None, out secondDateTime))
                         {
                             switch (character)
                             {
@@ -1582,7 +1582,7 @@ namespace SelraNia.Server.Calculations.Logic
                         }
                         else if (listDate != null && listDate.Count > 0)
                         {
-                            formula = formula.Replace(bookmarkString, "(" + listDate.Max().ToString("yyyy-MM-ddTHH:mm:ss") + ")");
+                            formula = formula.Replace(bookmarkString, "(" + listDate.Max().ToString(Config.JSONDate) + ")");
                         }
                         else
                         {
@@ -1650,7 +1650,7 @@ namespace SelraNia.Server.Calculations.Logic
                         }
                         else if (listDate != null && listDate.Count > 0)
                         {
-                            formula = formula.Replace(bookmarkString, "(" + listDate.Min().ToString("yyyy-MM-ddTHH:mm:ss") + ")");
+                            formula = formula.Replace(bookmarkString, "(" + listDate.Min().ToString(Config.JSONDate) + ")");
                         }
                         else
                         {
@@ -1679,7 +1679,7 @@ namespace SelraNia.Server.Calculations.Logic
                 string valueToCheck = s;
                 if (s != null && s.IndexOf("(") == 0 && s.IndexOf(")") == s.Length - 1)
                     valueToCheck = s.Substring(1, s.Length - 2);
-                if (DateTime.TryParseExact(valueToCheck, "yyyy-MM-ddTHH:mm:ss", null, DateTimeStyles.None, out dt))
+                if (DateTime.TryParseExact(valueToCheck, Config.JSONDate, null, DateTimeStyles.None, out dt))
                 {
                     if (listNumber.Count > 0)
                     {
@@ -2344,7 +2344,7 @@ namespace SelraNia.Server.Calculations.Logic
                 if (dataType == (int)DataTypesEnum.DateOnly)
                 {
                     DateTime dt;
-                    if (DateTime.TryParseExact(value, "yyyy-MM-ddTHH:mm:ss", null, DateTimeStyles.None, out dt))
+                    if (DateTime.TryParseExact(value, Config.JSONDate, null, DateTimeStyles.None, out dt))
                     {
                         Log.GetLog().Debug("value: " + value + " was parsed successfully (Date)");
                         Item key = res.Keys.FirstOrDefault(i => i.DocID == item.DocID);

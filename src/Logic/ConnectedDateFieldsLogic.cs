@@ -74,7 +74,7 @@ namespace SelraNia.Server.Calculations.Logic
             }
             
             DateTime date = useDateTime ? DateTime.Now : DateTime.Today;
-            fieldValue.Key = fieldValue.Value = date.ToString("yyyy-MM-ddTHH:mm:ss");
+            fieldValue.Key = fieldValue.Value = date.ToString(Config.JSONDate);
         }
     }
 }

@@ -227,7 +227,7 @@ namespace SelraNia.Server.Calculations.Logic
                     break;
                 case "StartDate":
                     DateTime startDate;
-                    if (DateTime.TryParseExact(value, "yyyy-MM-ddTHH:mm:ss", null, DateTimeStyles.None,
+                    if (DateTime.TryParseExact(value, Config.JSONDate, null, DateTimeStyles.None,
                          out startDate))
                     {
                         item.StartDate = startDate;
@@ -284,7 +284,7 @@ namespace SelraNia.Server.Calculations.Logic
 
             string dateFormat = "dd/MM/yyyy";
             string dateTimeFormat = "dd/MM/yyyy HH:mm:ss";
-            string dateTimeFormat2 = "yyyy-MM-ddTHH:mm:ss";
+            string dateTimeFormat2 = Config.JSONDate;
 
             bool valueIsDate = false;
             if (!String.IsNullOrEmpty(fieldValue.Value))

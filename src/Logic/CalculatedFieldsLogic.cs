@@ -355,11 +355,11 @@ namespace SelraNia.Server.Calculations.Logic
                     if (!string.IsNullOrEmpty(newValue) && float.TryParse(newValue, out v))
                     {
                         float lvFloat;
-                        foreach (var item1 in field.LookupValues)
+                        foreach (var lookupValue in field.LookupValues)
                         {
-                            if (item1.Enabled && float.TryParse(item1.Key, out lvFloat) && v.CompareTo(lvFloat) == 0)
+                            if (lookupValue.Enabled && float.TryParse(lookupValue.Key, out lvFloat) && v.CompareTo(lvFloat) == 0)
                             {
-                                lv = item1;
+                                lv = lookupValue;
                                 break;
                             }
                         }

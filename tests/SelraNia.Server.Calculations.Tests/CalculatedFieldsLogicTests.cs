@@ -12,7 +12,7 @@ using Xunit;
 namespace SelraNia.Server.Calculations.Tests
 {
     /// <summary>
-    /// Jobs 1 and 2: a project (template 10) with two tasks (template 20) and a linked task; field 900 is calculated.
+    /// Calculated fields and what to recalculate: a project (template 10) with two tasks (template 20) and a linked task; field 900 is calculated.
     /// </summary>
     public class CalculatedFieldsLogicTests
     {

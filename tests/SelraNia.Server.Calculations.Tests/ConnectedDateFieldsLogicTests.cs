@@ -12,7 +12,7 @@ using Xunit;
 namespace SelraNia.Server.Calculations.Tests
 {
     /// <summary>
-    /// Job 7: date field 161 is connected to lookup 160; template 10 counts in days, template 30 in hours.
+    /// Connected date fields: date field 161 is connected to lookup 160; template 10 counts in days, template 30 in hours.
     /// </summary>
     public class ConnectedDateFieldsLogicTests
     {

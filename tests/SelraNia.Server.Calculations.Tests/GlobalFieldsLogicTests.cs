@@ -10,7 +10,7 @@ using Xunit;
 namespace SelraNia.Server.Calculations.Tests
 {
     /// <summary>
-    /// Job 6: task 100 (template 20) under project 1 (template 10), with sub items 2 (template 20), 3 (template 40, locked at status 3)
+    /// Global fields: task 100 (template 20) under project 1 (template 10), with sub items 2 (template 20), 3 (template 40, locked at status 3)
     /// and 4 (template 50, without the global fields).
     /// </summary>
     public class GlobalFieldsLogicTests

@@ -11,7 +11,7 @@ using Xunit;
 namespace SelraNia.Server.Calculations.Tests
 {
     /// <summary>
-    /// Job 3: influencing fields 170 (lookup), 171 (number) and 172 (date) set fields 180-186 and the system fields.
+    /// Influencing fields 170 (lookup), 171 (number) and 172 (date) set fields 180-186 and the system fields.
     /// </summary>
     public class InfluencingFieldsLogicTests
     {

@@ -11,7 +11,7 @@ using Xunit;
 namespace SelraNia.Server.Calculations.Tests
 {
     /// <summary>
-    /// Jobs 8 and 9, and the relations of job 2 that read the database, against the SQL Server stand-in.
+    /// Loading items and finding linked items, and the recalculation relations that read the database, against the SQL Server stand-in.
     /// </summary>
     public class ItemCacheHelperTests
     {

@@ -9,7 +9,7 @@ using Xunit;
 namespace SelraNia.Server.Calculations.Tests
 {
     /// <summary>
-    /// Job 4: link fields 190 (leading, leads 191), 191 and 192 (led) and 193 (leading, default format).
+    /// Link fields 190 (leading, leads 191), 191 and 192 (led) and 193 (leading, default format).
     /// </summary>
     public class LinkedFieldsLogicTests
     {

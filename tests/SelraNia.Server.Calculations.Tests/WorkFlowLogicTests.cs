@@ -10,7 +10,7 @@ using Xunit;
 namespace SelraNia.Server.Calculations.Tests
 {
     /// <summary>
-    /// Job 5: template 10's workflow field 150; step 1 creates templates 20 and 21 once, step 2 creates 20 each time.
+    /// Workflow sub items: template 10's workflow field 150; step 1 creates templates 20 and 21 once, step 2 creates 20 each time.
     /// </summary>
     public class WorkFlowLogicTests
     {
